@@ -4,7 +4,8 @@ namespace Velvinex.Core.Interaction
 {
     /// <summary>
     /// Holding and reeling out need Standing or Airborne. Bracing and reeling in need Grounded,
-    /// which does not allow holding.
+    /// which is the same footing as Standing, so a player on the ground can hold the rope and
+    /// brace or reel in with it.
     /// </summary>
     public sealed class RopeHandPolicy
     {

@@ -47,7 +47,7 @@ public sealed class RopeKnockdown
             var measured = span.PathLength - _reel.EffectiveLength(link);
             // Counts only the part of the velocity that points away along the rope. Moving toward
             // it gives zero.
-            var outward = Mathf.Max(-Vector3.Dot(velocity, ToUnity(span.Direction)), 0f);
+            var outward = Mathf.Max(-Vector3.Dot(velocity, span.Direction.ToUnity()), 0f);
             // This is measured every tick, even when the character cannot fall, so the tracker's
             // history stays current.
             var snatch = _snatch.Measure(link.Key, measured, outward, deltaTime);

@@ -1,0 +1,226 @@
+// Stand-in for Unity's geometric value types (UnityEngine.Rect, Bounds, Ray): plain structs with Unity's
+// members and real math.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    /// <summary>A 2D rectangle from its corner (x, y) and its size.</summary>
+    public struct Rect : IEquatable<Rect>
+    {
+        private float _x;
+        private float _y;
+        private float _width;
+        private float _height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            _x = x;
+            _y = y;
+            _width = width;
+            _height = height;
+        }
+
+        public float x
+        {
+            get => _x;
+            set => _x = value;
+        }
+
+        public float y
+        {
+            get => _y;
+            set => _y = value;
+        }
+
+        public float width
+        {
+            get => _width;
+            set => _width = value;
+        }
+
+        public float height
+        {
+            get => _height;
+            set => _height = value;
+        }
+
+        public Vector2 position
+        {
+            get => new Vector2(_x, _y);
+            set
+            {
+                _x = value.x;
+                _y = value.y;
+            }
+        }
+
+        public Vector2 size
+        {
+            get => new Vector2(_width, _height);
+            set
+            {
+                _width = value.x;
+                _height = value.y;
+            }
+        }
+
+        public Vector2 center => new Vector2(_x + _width / 2f, _y + _height / 2f);
+
+        public float xMin => Math.Min(_x, _x + _width);
+
+        public float xMax => Math.Max(_x, _x + _width);
+
+        public float yMin => Math.Min(_y, _y + _height);
+
+        public float yMax => Math.Max(_y, _y + _height);
+
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) =>
+            new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+
+        /// <summary>True when the point lies inside (the max edges excluded).</summary>
+        public bool Contains(Vector2 point) =>
+            point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+
+        /// <summary>True when the two rectangles share an area (touching edges do not count).</summary>
+        public bool Overlaps(Rect other) =>
+            other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+
+        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
+
+        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
+
+        public bool Equals(Rect other) =>
+            _x.Equals(other._x) && _y.Equals(other._y) && _width.Equals(other._width) && _height.Equals(other._height);
+
+        public override bool Equals(object other) => other is Rect r && Equals(r);
+
+        public override int GetHashCode() => HashCode.Combine(_x, _y, _width, _height);
+
+        public override string ToString() =>
+            string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", _x, _y, _width, _height);
+    }
+
+    /// <summary>An axis-aligned box from its center and half size.</summary>
+    public struct Bounds : IEquatable<Bounds>
+    {
+        private Vector3 _center;
+        private Vector3 _extents;
+
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            _center = center;
+            _extents = size * 0.5f;
+        }
+
+        public Vector3 center
+        {
+            get => _center;
+            set => _center = value;
+        }
+
+        public Vector3 extents
+        {
+            get => _extents;
+            set => _extents = value;
+        }
+
+        public Vector3 size
+        {
+            get => _extents * 2f;
+            set => _extents = value * 0.5f;
+        }
+
+        public Vector3 min
+        {
+            get => _center - _extents;
+            set => SetMinMax(value, max);
+        }
+
+        public Vector3 max
+        {
+            get => _center + _extents;
+            set => SetMinMax(min, value);
+        }
+
+        public void SetMinMax(Vector3 min, Vector3 max)
+        {
+            _extents = (max - min) * 0.5f;
+            _center = min + _extents;
+        }
+
+        public void Encapsulate(Vector3 point) => SetMinMax(Min(min, point), Max(max, point));
+
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.min);
+            Encapsulate(bounds.max);
+        }
+
+        /// <summary>True when the point is inside or on the box.</summary>
+        public bool Contains(Vector3 point)
+        {
+            Vector3 lo = min, hi = max;
+            return point.x >= lo.x && point.x <= hi.x
+                && point.y >= lo.y && point.y <= hi.y
+                && point.z >= lo.z && point.z <= hi.z;
+        }
+
+        /// <summary>The point of the box nearest to the given point (the point itself when inside).</summary>
+        public Vector3 ClosestPoint(Vector3 point) => Max(min, Min(max, point));
+
+        /// <summary>True when the two boxes overlap or touch.</summary>
+        public bool Intersects(Bounds bounds)
+        {
+            Vector3 lo = min, hi = max, otherLo = bounds.min, otherHi = bounds.max;
+            return lo.x <= otherHi.x && hi.x >= otherLo.x
+                && lo.y <= otherHi.y && hi.y >= otherLo.y
+                && lo.z <= otherHi.z && hi.z >= otherLo.z;
+        }
+
+        private static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+
+        private static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+
+        public static bool operator ==(Bounds a, Bounds b) => a._center == b._center && a._extents == b._extents;
+
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+
+        public bool Equals(Bounds other) => _center.Equals(other._center) && _extents.Equals(other._extents);
+
+        public override bool Equals(object other) => other is Bounds b && Equals(b);
+
+        public override int GetHashCode() => HashCode.Combine(_center, _extents);
+
+        public override string ToString() => $"Center: {_center}, Extents: {_extents}";
+    }
+
+    /// <summary>A half-line from an origin along a unit direction.</summary>
+    public struct Ray
+    {
+        private Vector3 _origin;
+        private Vector3 _direction;
+
+        public Ray(Vector3 origin, Vector3 direction)
+        {
+            _origin = origin;
+            _direction = direction.normalized;
+        }
+
+        public Vector3 origin
+        {
+            get => _origin;
+            set => _origin = value;
+        }
+
+        public Vector3 direction
+        {
+            get => _direction;
+            set => _direction = value.normalized;
+        }
+
+        public Vector3 GetPoint(float distance) => _origin + _direction * distance;
+
+        public override string ToString() => $"Origin: {_origin}, Dir: {_direction}";
+    }
+}
