@@ -17,7 +17,7 @@ var manager = new GameObject("BepInEx_Manager");
 UnityEngine.Object.DontDestroyOnLoad(manager);
 manager.AddComponent<PelrirexPlugin>();
 GameWorld world = GameWorld.BuildExample();
-Console.WriteLine("Commands: down <path>, up <path>, wait <seconds>, quit");
+Console.WriteLine("Commands: down <path>, up <path>, look <x> <y> <z>, wait <seconds>, quit");
 List<string> shown = Screen();
 Print(shown);
 int feed = 0, sounds = 0;
@@ -35,6 +35,9 @@ while ((line = Console.ReadLine()) != null)
             break;
         case "up" when words.Length == 2:
             Keyboard.Release(words[1]);
+            break;
+        case "look" when words.Length == 2 && TryVector(words[1], out Vector3 direction):
+            world.Local.data.lookDirection = direction.normalized;
             break;
         case "wait" when words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds):
             for (float t = 0f; t < seconds - 1e-5f; t += Frame)
@@ -83,6 +86,14 @@ List<string> Screen()
         foreach (KeyValuePair<object, object> property in PhotonNetwork.CurrentRoom.CustomProperties.OrderBy(p => p.Key.ToString()))
             lines.Add("room " + property.Key + " = " + Show(property.Value));
     return lines;
+}
+
+static bool TryVector(string text, out Vector3 vector)
+{
+    float[] xyz = text.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        .Select(w => float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : float.NaN).ToArray();
+    vector = xyz.Length == 3 ? new Vector3(xyz[0], xyz[1], xyz[2]) : Vector3.zero;
+    return xyz.Length == 3 && xyz.All(float.IsFinite) && vector != Vector3.zero;
 }
 
 static string Show(object value) => value is Array array ? string.Join(",", array.Cast<object>()) : Convert.ToString(value, CultureInfo.InvariantCulture);
