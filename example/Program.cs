@@ -17,7 +17,7 @@ var manager = new GameObject("BepInEx_Manager");
 UnityEngine.Object.DontDestroyOnLoad(manager);
 manager.AddComponent<PelrirexPlugin>();
 GameWorld world = GameWorld.BuildExample();
-Console.WriteLine("Commands: down <path>, up <path>, look <x> <y> <z>, wait <seconds>, quit");
+Console.WriteLine("Commands: down <path>, up <path>, look <x> <y> <z>, wait <seconds>, gui, click <button>, enter <setting> <value>, quit");
 List<string> shown = Screen();
 Print(shown);
 int feed = 0, sounds = 0;
@@ -46,6 +46,15 @@ while ((line = Console.ReadLine()) != null)
                 Report();
             }
 
+            break;
+        case "gui":
+            foreach (string text in GuiHost.Drawn) Console.WriteLine("  gui: " + text);
+            break;
+        case "click" when words.Length == 2:
+            GuiHost.Click(words[1]);
+            break;
+        case "enter" when words.Length == 2 && words[1].Split(' ', 2) is { Length: 2 } entry:
+            GuiHost.Enter(entry[0], entry[1]);
             break;
         default:
             Console.WriteLine("? " + line);

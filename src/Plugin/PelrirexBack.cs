@@ -428,7 +428,7 @@ namespace Velvinex.Plugin
 
             // No tie sound for links read from a room snapshot, so joining a room with existing
             // ties stays silent.
-            if (!_sync.IsReadingSnapshot) _sounds.Tied(link);
+            if (!_sync.IsReadingSnapshot && !_anchorSync.IsReadingSnapshot) _sounds.Tied(link);
         }
 
         private void OnLinkRemoved(RopeLink link)

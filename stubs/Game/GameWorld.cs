@@ -26,6 +26,7 @@ public sealed class GameWorld
     private const string RopeShader = "Scouts/Rope";
     private const string TextShader = "TextMeshPro/Distance Field";
     private const string RopeCutoffProperty = "_RopeCutoff";
+    private const string RopeColorProperty = "_BaseColor";
     private const float RowHeight = 40f;
 
     private static readonly int TerrainLayer = LayerMask.NameToLayer("Terrain");
@@ -270,6 +271,7 @@ public sealed class GameWorld
         AudioLevels = Ui("AudioLevels", canvas, new Vector2(-700f, 300f), new Vector2(400f, 400f))
             .gameObject.AddComponent<AudioLevels>();
         AudioLevels.sliders.Add(SliderRow((RectTransform)AudioLevels.transform));
+        AudioLevels.sliderTemplate = SliderRow((RectTransform)AudioLevels.transform);
 
         Gui = canvas.gameObject.AddComponent<GUIManager>();
         Gui.reticleDefault = reticleDefault.gameObject;
@@ -284,7 +286,7 @@ public sealed class GameWorld
         Gui.ui_rope = rope;
     }
 
-    /// <summary>The template row of the player list: avatar, volume icon and percentage, kick button.</summary>
+    /// <summary>A row of the player list: avatar, volume icon and percentage, kick button.</summary>
     private AudioLevelSlider SliderRow(RectTransform parent)
     {
         RectTransform row = Ui("AudioLevelSlider", parent, Vector2.zero, new Vector2(400f, RowHeight));
@@ -332,6 +334,7 @@ public sealed class GameWorld
         Tier.maxAnchorGhostDistance = 12f;
         Tier.ropeMaterial = new Material(Shader.Find(RopeShader)) { name = "Rope" };
         Tier.ropeMaterial.SetFloat(RopeCutoffProperty, 0f);
+        Tier.ropeMaterial.SetColor(RopeColorProperty, new Color(0.6f, 0.45f, 0.3f));
         Tier.anchorPrefab = Anchor("RopeAnchor", holder.transform, metal, withCollider: true);
         Tier.anchorPreview = Anchor("RopeAnchorPreview", holder.transform, metal, withCollider: false);
         Spool.ropeTier = Tier;

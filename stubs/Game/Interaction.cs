@@ -95,7 +95,10 @@ public class MainCameraMovement : MonoBehaviour
         CharacterCam();
     }
 
-    /// <summary>Puts the camera at the local character's head, looking where the character looks.</summary>
+    /// <summary>
+    /// Puts the camera at the local character's head, looking where the character looks, tipped by the
+    /// gamefeel shake.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CharacterCam()
     {
@@ -104,6 +107,7 @@ public class MainCameraMovement : MonoBehaviour
         Bodypart head = local.GetBodypart(BodypartType.Head);
         Vector3 eyes = head != null ? head.transform.position : local.Center;
         transform.SetPositionAndRotation(eyes, Quaternion.LookRotation(local.data.lookDirection, Vector3.up));
+        if (GamefeelHandler.instance != null) transform.Rotate(GamefeelHandler.instance.GetRotation(), Space.World);
     }
 }
 

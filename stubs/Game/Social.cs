@@ -45,8 +45,11 @@ public class AudioLevels : MonoBehaviour
     /// <summary>Vertical distance between two slider rows.</summary>
     private const float RowSpacing = 60f;
 
-    /// <summary>One row per room player, in player list order; the first row is the template for new ones.</summary>
+    /// <summary>One row per room player, in player list order.</summary>
     public List<AudioLevelSlider> sliders = new List<AudioLevelSlider>();
+
+    /// <summary>The row new ones are copied from, as from a prefab: inactive and in no list.</summary>
+    public AudioLevelSlider sliderTemplate;
 
     /// <summary>Gives every player in the room a slider, adding rows as needed, and hides the rows left over.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -69,11 +72,11 @@ public class AudioLevels : MonoBehaviour
 
     private AudioLevelSlider AddRow(int index)
     {
-        AudioLevelSlider template = sliders[0];
-        AudioLevelSlider slider = Instantiate(template, template.transform.parent);
-        slider.name = template.name + " " + index;
+        AudioLevelSlider first = sliders[0];
+        AudioLevelSlider slider = Instantiate(sliderTemplate, first.transform.parent);
+        slider.name = first.name + " " + index;
         var rect = (RectTransform)slider.transform;
-        rect.anchoredPosition = ((RectTransform)template.transform).anchoredPosition + Vector2.down * (RowSpacing * index);
+        rect.anchoredPosition = ((RectTransform)first.transform).anchoredPosition + Vector2.down * (RowSpacing * index);
         return slider;
     }
 }

@@ -14,7 +14,10 @@ namespace UnityEngine
 
         internal static string Tooltip = string.Empty;
 
-        /// <summary>Every non-empty title, label, box, button, toggle and text-field text drawn since BeginFrame, in order.</summary>
+        /// <summary>
+        /// Every non-empty title, label, box, button and text-field text drawn since BeginFrame, in order;
+        /// a toggle as its state, "[x]" or "[ ]", then its text.
+        /// </summary>
         public static IReadOnlyList<string> Drawn => DrawnTexts.ToArray();
 
         /// <summary>
@@ -89,7 +92,7 @@ namespace UnityEngine
 
         internal static bool Toggle(bool value, string text)
         {
-            Draw(text);
+            Draw((value ? "[x]" : "[ ]") + (string.IsNullOrEmpty(text) ? string.Empty : " " + text));
             if (TakeClick(text))
             {
                 value = !value;

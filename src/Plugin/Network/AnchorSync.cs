@@ -24,6 +24,11 @@ public sealed class AnchorSync : PhotonRoomCallbacks
         _rule = rule;
     }
 
+    /// <summary>
+    /// True while the join snapshot is being read.
+    /// </summary>
+    public bool IsReadingSnapshot { get; private set; }
+
     public override void Enable()
     {
         SceneManager.sceneLoaded += OnSceneLoaded;
@@ -60,7 +65,9 @@ public sealed class AnchorSync : PhotonRoomCallbacks
         // A client that reconnected into the same room still publishes its
         // stale anchor: clear it before reading, so nobody ever draws it.
         Write(Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber, null);
+        IsReadingSnapshot = true;
         Read(Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties);
+        IsReadingSnapshot = false;
     }
 
     public override void OnLeftRoom()
