@@ -63,7 +63,6 @@ public sealed class GameWorld
     public Character Local { get; private set; }
     /// <summary>The first character added that is not the local one.</summary>
     public Character Teammate { get; private set; }
-    public IReadOnlyList<Character> Characters => _characters;
 
     /// <summary>The world without characters: floor, wall, camera, HUD, interaction, feed, player list, sounds and spool.</summary>
     public static GameWorld Build()

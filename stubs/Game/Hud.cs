@@ -188,14 +188,7 @@ public class LocalizedText : MonoBehaviour
 {
     public enum Language
     {
-        English,
-        French,
-        German,
-        Spanish,
-        Portuguese,
-        Russian,
-        Japanese,
-        Chinese
+        English
     }
 
     public static Language CURRENT_LANGUAGE = Language.English;

@@ -17,10 +17,6 @@ namespace Zorro.Core
 
         public static Optionable<T> None => default;
 
-        public static Optionable<T> Some(T value) => new Optionable<T>(value);
-
-        public bool IsNone => !_hasValue;
-
         public bool IsSome => _hasValue;
 
         /// <summary>The value held; default(T) for None.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for Unity's audio clips (UnityEngine.AudioClip): nothing is played; Create and SetData keep the
-// samples so a host can read them back with GetData.
+// samples.
 namespace UnityEngine
 {
     public sealed class AudioClip : Object
@@ -21,9 +21,6 @@ namespace UnityEngine
         public int channels { get; }
 
         public int frequency { get; }
-
-        /// <summary>Seconds.</summary>
-        public float length => (float)samples / frequency;
 
         /// <summary>A silent clip of the given size; a size that is not positive makes no clip.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -48,19 +45,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++)
             {
                 _data[(start + i) % _data.Length] = data[i];
-            }
-
-            return true;
-        }
-
-        /// <summary>Reads interleaved samples from the frame at offsetSamples on, wrapping as SetData does.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = _data[(start + i) % _data.Length];
             }
 
             return true;

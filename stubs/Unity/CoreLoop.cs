@@ -128,8 +128,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   :   Unity] " + message);
-
         public static void LogWarning(object message) => Console.WriteLine("[Warning:   Unity] " + message);
 
         public static void LogError(object message) => Console.WriteLine("[Error  :   Unity] " + message);
@@ -142,8 +140,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public struct Scene

@@ -11,14 +11,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -26,7 +18,6 @@ namespace UnityEngine
     {
         Sphere,
         Capsule,
-        Cylinder,
         Cube
     }
 
@@ -72,8 +63,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-
-        public static implicit operator bool(Object o) => Alive(o);
 
         private static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.Destroyed;
 
@@ -136,10 +125,6 @@ namespace UnityEngine
         internal bool KeptOnLoad;
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -153,8 +138,6 @@ namespace UnityEngine
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
 
@@ -358,11 +341,7 @@ namespace UnityEngine
             set => gameObject.name = value;
         }
 
-        public string tag => gameObject.tag;
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
 
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 

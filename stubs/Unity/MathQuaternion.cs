@@ -34,41 +34,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The angles in degrees, each in [0, 360), that Euler turns back into this rotation.</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Quaternion q = normalized;
-                // Entries of the rotation matrix R = Ry * Rx * Rz that the angles are read from.
-                float m02 = 2f * (q.x * q.z + q.y * q.w);
-                float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                float m12 = 2f * (q.y * q.z - q.x * q.w);
-                float m10 = 2f * (q.x * q.y + q.z * q.w);
-                float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                float m20 = 2f * (q.x * q.z - q.y * q.w);
-
-                float pitch = MathF.Asin(Mathf.Clamp(-m12, -1f, 1f));
-                float yaw;
-                float roll;
-                if (MathF.Abs(m12) < 0.99999f)
-                {
-                    yaw = MathF.Atan2(m02, m22);
-                    roll = MathF.Atan2(m10, m11);
-                }
-                else
-                {
-                    // Looking straight up or down: yaw and roll turn about the same axis, so roll is 0.
-                    yaw = MathF.Atan2(-m20, m00);
-                    roll = 0f;
-                }
-
-                return new Vector3(Wrap(pitch * Mathf.Rad2Deg), Wrap(yaw * Mathf.Rad2Deg), Wrap(roll * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
@@ -155,66 +120,6 @@ namespace UnityEngine
             return dot > 1f - kEpsilon ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
-        /// <summary>Spherical interpolation along the shorter arc, t clamped to [0, 1].</summary>
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
-        /// <summary>Normalized linear interpolation along the shorter arc, t clamped to [0, 1].</summary>
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float sign = Dot(a, b) < 0f ? -1f : 1f;
-            return new Quaternion(
-                a.x + (sign * b.x - a.x) * t,
-                a.y + (sign * b.y - a.y) * t,
-                a.z + (sign * b.z - a.z) * t,
-                a.w + (sign * b.w - a.w) * t).normalized;
-        }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            if (angle == 0f)
-            {
-                return to;
-            }
-
-            return SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
-        }
-
-        private static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            a = a.normalized;
-            b = b.normalized;
-            float dot = Dot(a, b);
-            if (dot < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                dot = -dot;
-            }
-
-            float weightA;
-            float weightB;
-            if (dot > 0.9995f)
-            {
-                // Nearly the same rotation: a straight blend is exact enough.
-                weightA = 1f - t;
-                weightB = t;
-            }
-            else
-            {
-                float theta = MathF.Acos(dot);
-                float sin = MathF.Sin(theta);
-                weightA = MathF.Sin((1f - t) * theta) / sin;
-                weightB = MathF.Sin(t * theta) / sin;
-            }
-
-            return new Quaternion(
-                a.x * weightA + b.x * weightB,
-                a.y * weightA + b.y * weightB,
-                a.z * weightA + b.z * weightB,
-                a.w * weightA + b.w * weightB).normalized;
-        }
-
         /// <summary>The rotation whose matrix has the given columns (an orthonormal basis).</summary>
         private static Quaternion FromBasis(Vector3 axisX, Vector3 axisY, Vector3 axisZ)
         {
@@ -247,17 +152,6 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        private static float Wrap(float degrees)
-        {
-            degrees %= 360f;
-            if (degrees < 0f)
-            {
-                degrees += 360f;
-            }
-
-            return degrees >= 360f ? 0f : degrees;
-        }
-
         /// <summary>The rotation b, then a.</summary>
         public static Quaternion operator *(Quaternion a, Quaternion b) =>
             new Quaternion(
@@ -273,10 +167,6 @@ namespace UnityEngine
             Vector3 twice = Vector3.Cross(axis, point) * 2f;
             return point + twice * rotation.w + Vector3.Cross(axis, twice);
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
-
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
 

@@ -45,16 +45,6 @@ namespace UnityEngine
             set => _height = value;
         }
 
-        public Vector2 position
-        {
-            get => new Vector2(_x, _y);
-            set
-            {
-                _x = value.x;
-                _y = value.y;
-            }
-        }
-
         public Vector2 size
         {
             get => new Vector2(_width, _height);
@@ -78,17 +68,9 @@ namespace UnityEngine
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) =>
             new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        /// <summary>True when the point lies inside (the max edges excluded).</summary>
-        public bool Contains(Vector2 point) =>
-            point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
         /// <summary>True when the two rectangles share an area (touching edges do not count).</summary>
         public bool Overlaps(Rect other) =>
             other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
 
         public bool Equals(Rect other) =>
             _x.Equals(other._x) && _y.Equals(other._y) && _width.Equals(other._width) && _height.Equals(other._height);
@@ -149,14 +131,6 @@ namespace UnityEngine
             _center = min + _extents;
         }
 
-        public void Encapsulate(Vector3 point) => SetMinMax(Min(min, point), Max(max, point));
-
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
-        }
-
         /// <summary>True when the point is inside or on the box.</summary>
         public bool Contains(Vector3 point)
         {
@@ -165,26 +139,6 @@ namespace UnityEngine
                 && point.y >= lo.y && point.y <= hi.y
                 && point.z >= lo.z && point.z <= hi.z;
         }
-
-        /// <summary>The point of the box nearest to the given point (the point itself when inside).</summary>
-        public Vector3 ClosestPoint(Vector3 point) => Max(min, Min(max, point));
-
-        /// <summary>True when the two boxes overlap or touch.</summary>
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 lo = min, hi = max, otherLo = bounds.min, otherHi = bounds.max;
-            return lo.x <= otherHi.x && hi.x >= otherLo.x
-                && lo.y <= otherHi.y && hi.y >= otherLo.y
-                && lo.z <= otherHi.z && hi.z >= otherLo.z;
-        }
-
-        private static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
-
-        private static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-
-        public static bool operator ==(Bounds a, Bounds b) => a._center == b._center && a._extents == b._extents;
-
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
 
         public bool Equals(Bounds other) => _center.Equals(other._center) && _extents.Equals(other._extents);
 

@@ -16,15 +16,12 @@ namespace UnityEngine
     {
         Force = 0,
         Impulse = 1,
-        VelocityChange = 2,
         Acceleration = 5,
     }
 
     public enum RigidbodyInterpolation
     {
-        None = 0,
         Interpolate = 1,
-        Extrapolate = 2,
     }
 
     /// <summary>A shape in the scene, placed by its Transform (position, rotation and lossy scale).</summary>
@@ -242,23 +239,6 @@ namespace UnityEngine
         public float distance { get; set; }
 
         public Collider collider => _collider;
-
-        public Rigidbody rigidbody => _collider != null ? _collider.attachedRigidbody : null;
-
-        /// <summary>The Rigidbody's Transform when there is one, otherwise the collider's.</summary>
-        public Transform transform
-        {
-            get
-            {
-                if (_collider == null)
-                {
-                    return null;
-                }
-
-                Rigidbody body = _collider.attachedRigidbody;
-                return body != null ? body.transform : _collider.transform;
-            }
-        }
     }
 
     /// <summary>A set of layers as bits; the layer names come from a fixed table.</summary>
@@ -280,12 +260,6 @@ namespace UnityEngine
         };
 
         private int _mask;
-
-        public int value
-        {
-            get => _mask;
-            set => _mask = value;
-        }
 
         /// <summary>The layer's index, or -1 for a name not in the table.</summary>
         public static int NameToLayer(string layerName) =>

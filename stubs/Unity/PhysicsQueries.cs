@@ -64,21 +64,6 @@ namespace UnityEngine
             return found;
         }
 
-        public static bool Raycast(
-            Ray ray,
-            float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(
-            Ray ray,
-            out RaycastHit hitInfo,
-            float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>
         /// Every collider a sphere meets moving along the direction, in scene order, up to the size of
         /// results. One the sphere already touches at the start reports distance 0, point zero and the

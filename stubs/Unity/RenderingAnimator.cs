@@ -1,5 +1,5 @@
 // Stand-in for Unity's Animator (UnityEngine.Animator): no animation is played; parameter values are
-// held by their hash so a host can read them back.
+// held by their hash.
 using System.Collections.Immutable;
 
 namespace UnityEngine
@@ -25,12 +25,5 @@ namespace UnityEngine
         }
 
         public void SetFloat(int id, float value) => _floats = _floats.SetItem(id, value);
-
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-
-        /// <summary>Zero for a parameter never set.</summary>
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float value) ? value : 0f;
-
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
     }
 }

@@ -61,15 +61,11 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) => _floats[id] = value;
 
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float value) ? value : 0f;
-
         public void SetColor(int id, Color value) => _colors[id] = value;
 
         public Color GetColor(int id) => _colors.TryGetValue(id, out Color value) ? value : default;
 
         public void SetTexture(int id, Texture value) => _textures[id] = value;
-
-        public Texture GetTexture(int id) => _textures.TryGetValue(id, out Texture value) ? value : null;
 
         public void Clear()
         {
@@ -134,10 +130,6 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => _values.SetFloat(nameID, value);
 
-        public float GetFloat(string name) => _values.GetFloat(Shader.PropertyToID(name));
-
-        public float GetFloat(int nameID) => _values.GetFloat(nameID);
-
         public void SetColor(string name, Color value) => _values.SetColor(Shader.PropertyToID(name), value);
 
         public void SetColor(int nameID, Color value) => _values.SetColor(nameID, value);
@@ -148,11 +140,7 @@ namespace UnityEngine
 
         public void SetTexture(string name, Texture value) => _values.SetTexture(Shader.PropertyToID(name), value);
 
-        public Texture GetTexture(string name) => _values.GetTexture(Shader.PropertyToID(name));
-
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -161,12 +149,6 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => Values.SetFloat(nameID, value);
 
-        public float GetFloat(int nameID) => Values.GetFloat(nameID);
-
         public void SetColor(int nameID, Color value) => Values.SetColor(nameID, value);
-
-        public Color GetColor(int nameID) => Values.GetColor(nameID);
-
-        public void Clear() => Values.Clear();
     }
 }

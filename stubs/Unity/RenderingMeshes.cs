@@ -21,8 +21,6 @@ namespace UnityEngine
 
         public Vector3[] normals => (Vector3[])_normals.Clone();
 
-        public Vector2[] uv => _uvs.TryGetValue(0, out Vector2[] uvs) ? (Vector2[])uvs.Clone() : Array.Empty<Vector2>();
-
         /// <summary>Bounds of the vertices as of the last RecalculateBounds or SetTriangles.</summary>
         public Bounds bounds { get; private set; }
 
