@@ -1,5 +1,6 @@
-// Stand-in for the game's feed, player list and sound player (global namespace and Peak.UI):
-// PlayerConnectionLog keeps its messages, AudioLevels keeps a slider per room player, SFX_Player keeps what it played.
+// Stand-in for the game's feed, player list and sound player (global namespace, and the UI
+// namespace of the kick button): PlayerConnectionLog keeps its messages, AudioLevels keeps a slider
+// per room player, SFX_Player keeps what it played.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
