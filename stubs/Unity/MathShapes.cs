@@ -8,62 +8,41 @@ namespace UnityEngine
     /// <summary>A 2D rectangle from its corner (x, y) and its size.</summary>
     public struct Rect : IEquatable<Rect>
     {
-        private float _x;
-        private float _y;
-        private float _width;
-        private float _height;
-
         public Rect(float x, float y, float width, float height)
         {
-            _x = x;
-            _y = y;
-            _width = width;
-            _height = height;
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
         }
 
-        public float x
-        {
-            get => _x;
-            set => _x = value;
-        }
+        public float x { get; set; }
 
-        public float y
-        {
-            get => _y;
-            set => _y = value;
-        }
+        public float y { get; set; }
 
-        public float width
-        {
-            get => _width;
-            set => _width = value;
-        }
+        public float width { get; set; }
 
-        public float height
-        {
-            get => _height;
-            set => _height = value;
-        }
+        public float height { get; set; }
 
         public Vector2 size
         {
-            get => new Vector2(_width, _height);
+            get => new Vector2(width, height);
             set
             {
-                _width = value.x;
-                _height = value.y;
+                width = value.x;
+                height = value.y;
             }
         }
 
-        public Vector2 center => new Vector2(_x + _width / 2f, _y + _height / 2f);
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 
-        public float xMin => Math.Min(_x, _x + _width);
+        public float xMin => Math.Min(x, x + width);
 
-        public float xMax => Math.Max(_x, _x + _width);
+        public float xMax => Math.Max(x, x + width);
 
-        public float yMin => Math.Min(_y, _y + _height);
+        public float yMin => Math.Min(y, y + height);
 
-        public float yMax => Math.Max(_y, _y + _height);
+        public float yMax => Math.Max(y, y + height);
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) =>
             new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
@@ -73,14 +52,14 @@ namespace UnityEngine
             other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public bool Equals(Rect other) =>
-            _x.Equals(other._x) && _y.Equals(other._y) && _width.Equals(other._width) && _height.Equals(other._height);
+            x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
 
         public override bool Equals(object other) => other is Rect r && Equals(r);
 
-        public override int GetHashCode() => HashCode.Combine(_x, _y, _width, _height);
+        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
 
         public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", _x, _y, _width, _height);
+            string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
     /// <summary>An axis-aligned box from its center and half size.</summary>

@@ -19,8 +19,6 @@ public class HookTests
     private const string AnchorKey = "<Keyboard>/t";
     private const string RemotePayload = "4|2|1|0|1|0|-1|0|0";
 
-    private static object RoomValue(string key) => PhotonNetwork.CurrentRoom.CustomProperties[key];
-
     private static RopeAnchor[] Hooks() => Object.FindObjectsOfType<RopeAnchor>();
 
     /// <summary>Turns the local player's view, lets the camera follow, then aims and releases the anchor key.</summary>
@@ -40,7 +38,7 @@ public class HookTests
         RopeAnchor hook = Assert.Single(Hooks());
         Assert.Equal("Velvinex Anchor 1", hook.name);
         Assert.Equal(4f, hook.transform.position.x, 3);
-        Assert.True(new AnchorPayloadCodec().TryDecode((string)RoomValue("rkb.anchor.1"), out _));
+        Assert.True(new AnchorPayloadCodec().TryDecode((string)TieProbe.Room("rkb.anchor.1"), out _));
         Assert.DoesNotContain(PhotonNetwork.CurrentRoom.CustomProperties.Keys.Cast<string>(), key => key.StartsWith("rkb.link."));
         Assert.Equal("carabiner_lock", host.World.Sfx.played.Last().Clip.name);
         Assert.Contains(host.World.Gui.GetComponentsInChildren<TMP_Text>(), text => text.name == "Velvinex Hook Meters" && text.text == "4");
@@ -48,7 +46,7 @@ public class HookTests
         host.Press(AnchorKey);
         host.Run(0.1f);
         Assert.Empty(Hooks());
-        Assert.Null(RoomValue("rkb.anchor.1"));
+        Assert.Null(TieProbe.Room("rkb.anchor.1"));
         Assert.Equal("carabiner_unlock", host.World.Sfx.played.Last().Clip.name);
     }
 
@@ -62,7 +60,7 @@ public class HookTests
         host.Run(0.1f);
 
         Assert.Empty(Hooks());
-        Assert.Null(RoomValue("rkb.anchor.1"));
+        Assert.Null(TieProbe.Room("rkb.anchor.1"));
     }
 
     [Fact]
@@ -85,7 +83,7 @@ public class HookTests
         PhotonHost.RemoveRemotePlayer(teammate);
         host.Run(0.1f);
         Assert.Empty(Hooks());
-        Assert.Null(RoomValue("rkb.anchor.2"));
+        Assert.Null(TieProbe.Room("rkb.anchor.2"));
     }
 
     [Fact]
