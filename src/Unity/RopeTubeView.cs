@@ -93,6 +93,14 @@ public sealed class RopeTubeView : MonoBehaviour
         _renderer.sharedMaterial = material;
     }
 
+    /// <summary>
+    /// The mesh made in Initialize is not destroyed with the object.
+    /// </summary>
+    private void OnDestroy()
+    {
+        Destroy(_mesh);
+    }
+
     private void ApplyHighlight(float interactable, Color emission)
     {
         // The current block is read first so values set on it elsewhere survive.

@@ -31,6 +31,8 @@ public class DrawingTests
         Bounds box = TerrainBox(new Vector3(0f, 0.65f, 1f), new Vector3(1f, 1.3f, 0.3f));
         // Sunk by the tube's radius (a ring may rest on the surface) and a little more.
         var core = new Bounds(box.center, box.size - Vector3.one * (4f * Thickness));
+        // An accent colour of the game's material, which the fallback material has not.
+        host.World.Tier.ropeMaterial.SetColor("_Color2", new Color(0.3f, 0.8f, 0.4f));
         host.Hold(LinkKey, 1f);
         host.Run(1f);
 
@@ -46,6 +48,11 @@ public class DrawingTests
         Color.RGBToHSV(material.GetColor("_BaseColor"), out float hue, out _, out _);
         Color.RGBToHSV(PelrirexColors.LinkPalette[0], out float linkHue, out _, out _);
         Assert.Equal(linkHue, hue, 3);
+        if (gameMaterial)
+        {
+            Color.RGBToHSV(material.GetColor("_Color2"), out float accentHue, out _, out _);
+            Assert.Equal(linkHue, accentHue, 3);
+        }
 
         Object.Destroy(host.World.Teammate.gameObject);
         host.Run(0.1f);

@@ -183,20 +183,27 @@ public class HandsTests
     }
 
     [Fact]
-    public void PullKeyDoesNotReelWhileATieIsOfferedOnAnUntiedPlayer()
+    public void WhileTheRopeIsHeldTheLinkKeyReelsOnAnUntiedPlayerAndUntiesTheTiedOne()
     {
         using var host = new PluginHost();
         Player third = PhotonHost.AddRemotePlayer("Third");
         host.World.AddCharacter("Third", new Vector3(-1.5f, 0f, 1f), false, third);
+        Vector3 atTeammate = host.World.Local.data.lookDirection;
         HandsSteps.TieAndGrab(host);
         host.World.Local.data.lookDirection = new Vector3(-1.5f, -0.3f, 1f).normalized;
         host.Run(0.1f);
 
         Keyboard.Press(HandsSteps.LinkKey);
         host.Run(0.6f);
-        Assert.Equal(0f, HandsSteps.EndReel(host));
-        Assert.True(host.World.UseItemProgress.fill.fillAmount > 0.5f);
+        Assert.True(HandsSteps.EndReel(host) > 0f);
+        Assert.DoesNotContain("Tie", TieProbe.Texts(host));
         Keyboard.Release(HandsSteps.LinkKey);
+
+        host.World.Local.data.lookDirection = atTeammate;
+        host.Run(0.1f);
+        Assert.Contains("Untie", TieProbe.Texts(host));
+        host.Hold(HandsSteps.LinkKey, 1.3f);
+        Assert.False(TieProbe.IsTied());
     }
 
     [Theory]

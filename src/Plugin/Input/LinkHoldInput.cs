@@ -40,7 +40,7 @@ namespace Velvinex.Plugin.Input
         /// <summary>
         /// While a rope is held, only untying a linked target is offered.
         /// </summary>
-        public bool HasAction => HasTarget && (!_holdingRope || !TargetIsLinked);
+        public bool HasAction => HasTarget && (!_holdingRope || TargetIsLinked);
 
         public bool TargetIsLinked { get; private set; }
 

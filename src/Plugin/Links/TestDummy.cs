@@ -80,7 +80,8 @@ namespace Velvinex.Plugin.Links
         public void Remove()
         {
             // Unity destroys the object at the end of the frame. Clearing _body makes IsPlaced
-            // false at once.
+            // false at once. The material made in Place goes with it.
+            Object.Destroy(_body.GetComponent<MeshRenderer>().sharedMaterial);
             Object.Destroy(_body.gameObject);
             _body = null;
         }

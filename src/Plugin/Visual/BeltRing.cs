@@ -139,11 +139,11 @@ namespace Velvinex.Plugin.Visual
             public Vector3 Left { get; }
             public Vector3 Right { get; }
 
-            /// <summary>The outward offset an angle on the belt points to; negative angles lie on the wearer's left.</summary>
+            /// <summary>The outward offset an angle in radians on the belt points to; negative angles lie on the wearer's left.</summary>
             public Vector3 Offset(float angle)
             {
                 Vector3 side = angle < 0f ? Left : Right;
-                // 0 gives Front, 90 gives Right and 180 gives -Front (the back). For -40°, the
+                // 0 gives Front, 90° gives Right and 180° gives -Front (the back). For -40°, the
                 // result is 0.77·Front + 0.64·Left.
                 return Front * Mathf.Cos(angle) + side * Mathf.Abs(Mathf.Sin(angle));
             }

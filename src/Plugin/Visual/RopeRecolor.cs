@@ -15,7 +15,7 @@ namespace Velvinex.Plugin.Visual
         private static readonly int[] AccentProperties =
         {
             Shader.PropertyToID("_Color1"),
-            Shader.PropertyToID("_Color21"),
+            Shader.PropertyToID("_Color2"),
             Shader.PropertyToID("_Color3"),
         };
 
