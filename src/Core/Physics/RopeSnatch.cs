@@ -22,13 +22,13 @@ public sealed class RopeSnatch
             return 0f;
         }
 
-        float approach = stretch - MathF.Max(previous, 0f);
-        if (approach > MaxStepGrowth)
+        float growth = stretch - MathF.Max(previous, 0f);
+        if (growth > MaxStepGrowth)
         {
             return 0f;
         }
 
-        return MathF.Max(approach / deltaTime - ownSeparatingSpeed, 0f);
+        return MathF.Max(growth / deltaTime - ownSeparatingSpeed, 0f);
     }
 
     public void Forget(string linkKey)

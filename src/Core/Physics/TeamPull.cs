@@ -29,13 +29,13 @@ namespace Velvinex.Core.Physics
         /// </summary>
         public int HelpersFor(RopeLink link, int actor, IReadOnlyCollection<RopeLink> links)
         {
-            int otherTeam = link.Partner(actor);
+            int partner = link.Partner(actor);
             int helpers = 0;
             foreach (RopeLink candidate in links)
             {
-                if (candidate == link || !candidate.Contains(otherTeam))
+                if (candidate == link || !candidate.Contains(partner))
                     continue;
-                int ally = candidate.Partner(otherTeam);
+                int ally = candidate.Partner(partner);
                 if (ally == actor || !candidate.IsHeldBy(ally))
                     continue;
                 if (_policy.CanBrace(_footing.FootingOf(ally)))

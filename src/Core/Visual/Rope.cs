@@ -118,7 +118,7 @@ public sealed class RopeLooseness
 
             // This is the full excess, not half of it. Example: spacing 1 (1.02 allowed) at
             // distance 1.22 gives 0.2, and two free ends move 0.1 each.
-            Vector3 half = gap * ((distance - spacing) / distance);
+            Vector3 excess = gap * ((distance - spacing) / distance);
             bool firstPinned = freedoms[i] <= 0f;
             bool secondPinned = freedoms[i + 1] <= 0f;
             if (firstPinned && secondPinned)
@@ -128,16 +128,16 @@ public sealed class RopeLooseness
 
             if (firstPinned)
             {
-                _positions[i + 1] -= half;
+                _positions[i + 1] -= excess;
             }
             else if (secondPinned)
             {
-                _positions[i] += half;
+                _positions[i] += excess;
             }
             else
             {
-                _positions[i] += half * SharedCorrection;
-                _positions[i + 1] -= half * SharedCorrection;
+                _positions[i] += excess * SharedCorrection;
+                _positions[i + 1] -= excess * SharedCorrection;
             }
         }
     }

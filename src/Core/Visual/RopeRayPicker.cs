@@ -64,17 +64,17 @@ public sealed class RopeRayPicker
         // These are the line-line closest-point terms, with the ray's squared length taken as 1.
         Vector3 edge = end - start;
         Vector3 offset = origin - start;
-        float edgeLength = Vector3.Dot(edge, edge);
+        float edgeLengthSquared = Vector3.Dot(edge, edge);
         float along = Vector3.Dot(direction, edge);
         float fromOrigin = Vector3.Dot(direction, offset);
         float edgeOffset = Vector3.Dot(edge, offset);
 
         // The denominator is zero when the two lines are parallel, where any position
         // along the segment lies equally close; the division is guarded there.
-        float denominator = edgeLength - (along * along);
+        float denominator = edgeLengthSquared - (along * along);
         float segmentFraction = denominator > ParallelThreshold ? ((edgeOffset - (along * fromOrigin)) / denominator) : 0f;
         // A zero-length segment collapses to its start point.
-        segmentFraction = edgeLength > ParallelThreshold ? Math.Clamp(segmentFraction, 0f, 1f) : 0f;
+        segmentFraction = edgeLengthSquared > ParallelThreshold ? Math.Clamp(segmentFraction, 0f, 1f) : 0f;
 
         Vector3 nearest = start + (edge * segmentFraction);
         // The ray point is projected again from the clamped segment point, so the gap is measured

@@ -330,10 +330,10 @@ public sealed class RopeWrapPath
 
         int lastPoint = _points.Count - 1;
         bool startSide = _points[0].Y <= _points[lastPoint].Y;
-        int lip = startSide ? 0 : lastPoint;
+        int lowerEnd = startSide ? 0 : lastPoint;
         int anchor = startSide ? 1 : lastPoint - 1;
         if (ContactCount < MaxContacts
-            && TryFindLipEdge(_points[lip], _points[anchor], radius, obstacles, out System.Numerics.Vector3 lipEdge))
+            && TryFindLipEdge(_points[lowerEnd], _points[anchor], radius, obstacles, out System.Numerics.Vector3 lipEdge))
         {
             Split(startSide ? 1 : lastPoint, lipEdge);
             // Inserting on the end side moves the end up one place, so the new contact sits second
@@ -491,8 +491,8 @@ public sealed class RopeWrapPath
     /// </summary>
     private void ApplyReel(RopeLengthState length)
     {
-        int first = _materials.Count - 1;
-        Take(first, -1, length.FirstReel - _lastFirstReel);
+        int endSegment = _materials.Count - 1;
+        Take(endSegment, -1, length.FirstReel - _lastFirstReel);
         Take(0, 1, length.SecondReel - _lastSecondReel);
         _lastFirstReel = length.FirstReel;
         _lastSecondReel = length.SecondReel;
@@ -500,7 +500,7 @@ public sealed class RopeWrapPath
         float remainder = length.Total - Sum();
         if (MathF.Abs(remainder) > TautTolerance)
         {
-            Take(first, -1, -remainder);
+            Take(endSegment, -1, -remainder);
         }
     }
 
@@ -658,11 +658,11 @@ public sealed class RopeWrapPath
         System.Numerics.Vector3 outward = normal;
         if (!obstacles.TryHit(oldFrom, oldTo, radius, out _, out _))
         {
-            float through = 0f;
-            float clear = 1f;
+            float lastClear = 0f;
+            float firstHit = 1f;
             for (int iteration = 0; iteration < EdgeSearchSteps; iteration++)
             {
-                float blend = (through + clear) * 0.5f;
+                float blend = (lastClear + firstHit) * 0.5f;
                 if (obstacles.TryHit(
                     System.Numerics.Vector3.Lerp(oldFrom, from, blend),
                     System.Numerics.Vector3.Lerp(oldTo, to, blend),
@@ -670,19 +670,19 @@ public sealed class RopeWrapPath
                     out System.Numerics.Vector3 hitPoint,
                     out System.Numerics.Vector3 hitNormal))
                 {
-                    clear = blend;
+                    firstHit = blend;
                     crossing = hitPoint;
                     normal = hitNormal;
                 }
                 else
                 {
-                    through = blend;
+                    lastClear = blend;
                 }
             }
 
             System.Numerics.Vector3 offEdge = ClosestOnSegment(
-                System.Numerics.Vector3.Lerp(oldFrom, from, through),
-                System.Numerics.Vector3.Lerp(oldTo, to, through),
+                System.Numerics.Vector3.Lerp(oldFrom, from, lastClear),
+                System.Numerics.Vector3.Lerp(oldTo, to, lastClear),
                 crossing) - crossing;
             outward = offEdge.LengthSquared() > float.Epsilon
                 ? System.Numerics.Vector3.Normalize(offEdge)
@@ -734,13 +734,13 @@ public sealed class RopeWrapPath
         System.Numerics.Vector3 point)
     {
         System.Numerics.Vector3 step = b - a;
-        float weight = step.LengthSquared();
-        if (weight < float.Epsilon)
+        float lengthSquared = step.LengthSquared();
+        if (lengthSquared < float.Epsilon)
         {
             return a;
         }
 
-        float along = Math.Clamp(System.Numerics.Vector3.Dot(point - a, step) / weight, 0f, 1f);
+        float along = Math.Clamp(System.Numerics.Vector3.Dot(point - a, step) / lengthSquared, 0f, 1f);
         return a + step * along;
     }
 }
