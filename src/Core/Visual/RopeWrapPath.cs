@@ -275,7 +275,7 @@ public sealed class RopeWrapPath
     /// </summary>
     private void Climb(float radius, float deltaTime, IRopeObstacles obstacles)
     {
-        float clearance = radius * 2f;
+        float clearance = radius * MinGap;
         System.Numerics.Vector3 blend = ClimbBlends[_climbTurn];
         _climbTurn = (_climbTurn + 1) % ClimbBlends.Length;
         for (int index = 1; index < _points.Count - 1; index++)
@@ -322,8 +322,7 @@ public sealed class RopeWrapPath
     /// </summary>
     private void SeatLowerLip(float radius, IRopeObstacles obstacles)
     {
-        int segments = ContactCount;
-        if (segments == 0)
+        if (ContactCount == 0)
         {
             return;
         }
@@ -418,7 +417,7 @@ public sealed class RopeWrapPath
         float radius,
         IRopeObstacles obstacles)
     {
-        float clearance = radius * 2f;
+        float clearance = radius * MinGap;
         return !obstacles.TryHit(contact, candidate, clearance, out _, out _)
             && !obstacles.TryHit(_points[index - 1], candidate, radius, out _, out _)
             && !obstacles.TryHit(candidate, _points[index + 1], radius, out _, out _);
