@@ -262,9 +262,9 @@ public sealed class PhysicsRopeObstacles : IRopeObstacles
     {
         Vector3 extents = bounds.extents;
         // On equal extents, y is preferred, then x, then z.
-        Vector3 broad = extents.y <= extents.x && extents.y <= extents.z
+        Vector3 thinAxis = extents.y <= extents.x && extents.y <= extents.z
             ? Vector3.up
             : extents.x <= extents.z ? Vector3.right : Vector3.forward;
-        return Vector3.Dot(point - bounds.center, broad) < 0f ? -broad : broad;
+        return Vector3.Dot(point - bounds.center, thinAxis) < 0f ? -thinAxis : thinAxis;
     }
 }

@@ -161,7 +161,7 @@ public sealed class RopeTubeView : MonoBehaviour
     private void WriteRings(IReadOnlyList<System.Numerics.Vector3> points)
     {
         const int stride = Sides + 1;
-        Vector3 spin = Vector3.zero;
+        Vector3 previousBasis = Vector3.zero;
         for (int ring = 0; ring < points.Count; ring++)
         {
             // Points arrive in world space, and the mesh lives in this object's local space.
@@ -171,7 +171,7 @@ public sealed class RopeTubeView : MonoBehaviour
             // the tube does not twist between rings.
             Vector3 basis = ring == 0
                 ? Perpendicular(tangent)
-                : Vector3.ProjectOnPlane(spin, tangent).normalized;
+                : Vector3.ProjectOnPlane(previousBasis, tangent).normalized;
             // The projection collapses when the tangent turns onto the previous basis, so a fresh
             // perpendicular is chosen.
             if (basis.sqrMagnitude < Mathf.Epsilon)
@@ -179,7 +179,7 @@ public sealed class RopeTubeView : MonoBehaviour
                 basis = Perpendicular(tangent);
             }
 
-            spin = basis;
+            previousBasis = basis;
             Vector3 third = Vector3.Cross(tangent, basis);
             for (int side = 0; side <= Sides; side++)
             {

@@ -9,7 +9,7 @@ using Velvinex.Plugin.Links;
 using Velvinex.Plugin.Visual;
 using Velvinex.Unity;
 using UnityEngine;
-using RangeVector3 = System.Numerics.Vector3;
+using NumericsVector3 = System.Numerics.Vector3;
 using UVector3 = UnityEngine.Vector3;
 
 namespace Velvinex.Plugin.Handling {
@@ -61,11 +61,11 @@ namespace Velvinex.Plugin.Handling {
             float stability = _stability.Resolve(actor, _registry.Links);
             UVector3 pull = UVector3.zero;
             bool anyHeld = false;
-            bool climbing = false;
+            bool climbHauled = false;
             bool lipKnown = false;
             Footing footing = _actors.FootingOf(actor);
-            RangeVector3 lip = RangeVector3.Zero;
-            RangeVector3 lipOutside = RangeVector3.Zero;
+            NumericsVector3 lip = NumericsVector3.Zero;
+            NumericsVector3 lipOutside = NumericsVector3.Zero;
             _snapped.Clear();
             _reelWatch.Begin();
             foreach (RopeLink link in _registry.Links) {
@@ -108,9 +108,9 @@ namespace Velvinex.Plugin.Handling {
                 }
                 // Climb hauling is applied at most once per step, even with several reeling
                 // partners.
-                if (!climbing && footing == Footing.Climbing && pulling && !partnerIsAnchor && partnerReeling && _config.ClimbHaulForce.Value > 0f) {
+                if (!climbHauled && footing == Footing.Climbing && pulling && !partnerIsAnchor && partnerReeling && _config.ClimbHaulForce.Value > 0f) {
                     local.DragTowards(local.Center + span.Direction.ToUnity(), _config.ClimbHaulForce.Value);
-                    climbing = true;
+                    climbHauled = true;
                 }
             }
             _reelWatch.End();
@@ -118,8 +118,8 @@ namespace Velvinex.Plugin.Handling {
                 _registry.Untie(link);
             }
             // Ledge push only acts while Airborne or Unconscious.
-            bool wrapHalps = _config.LedgePush.Value > 0f && (footing == Footing.Airborne || footing == Footing.Unconscious);
-            pull = _ledge.Adjust(pull.ToNumerics(), local.Center.ToNumerics(), local.data.avarageVelocity.ToNumerics(), wrapHalps,
+            bool ledgeCanAssist = _config.LedgePush.Value > 0f && (footing == Footing.Airborne || footing == Footing.Unconscious);
+            pull = _ledge.Adjust(pull.ToNumerics(), local.Center.ToNumerics(), local.data.avarageVelocity.ToNumerics(), ledgeCanAssist,
                 _config.LedgePush.Value, Time.fixedDeltaTime, _obstacles).ToUnity();
             // && binds tighter than ||. A mantle already pushing continues without a lip this step
             // if any rope is held. Never while Standing.
@@ -154,10 +154,10 @@ namespace Velvinex.Plugin.Handling {
             }
         }
 
-        private bool TryGetLip(RopeLink link, int actor, RangeVector3 partnerPoint, float floorBelowPartner, RangeVector3 center,
-            out RangeVector3 lip, out RangeVector3 beyondLip) {
-            lip = RangeVector3.Zero;
-            beyondLip = RangeVector3.Zero;
+        private bool TryGetLip(RopeLink link, int actor, NumericsVector3 partnerPoint, float floorBelowPartner, NumericsVector3 center,
+            out NumericsVector3 lip, out NumericsVector3 beyondLip) {
+            lip = NumericsVector3.Zero;
+            beyondLip = NumericsVector3.Zero;
             if (!_ropes.TryGetPath(link, out RopeWrapPath path)) {
                 return false;
             }
@@ -165,11 +165,11 @@ namespace Velvinex.Plugin.Handling {
             // center→partner. Partner (0,5,0), center (0,0,2) and floor 1 give lip (0,4,0) and
             // beyond (0,9,-2).
             if (path.ContactCount == 0) {
-                lip = partnerPoint - RangeVector3.UnitY * floorBelowPartner;
+                lip = partnerPoint - NumericsVector3.UnitY * floorBelowPartner;
                 beyondLip = lip + (partnerPoint - center);
                 return true;
             }
-            IReadOnlyList<RangeVector3> points = path.Points;
+            IReadOnlyList<NumericsVector3> points = path.Points;
             bool firstIsActor = actor == link.FirstActor;
             // Taken from this actor's end of Points: indexes 1 and 2 when it is FirstActor,
             // otherwise counted from the back.

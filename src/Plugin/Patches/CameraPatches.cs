@@ -15,9 +15,9 @@ namespace Velvinex.Plugin.Patches
         [HarmonyPostfix, HarmonyPatch(typeof(MainCameraMovement), "CharacterCam")]
         public static void SteadyWhileTied(MainCameraMovement __instance)
         {
-            var actor = Character.localCharacter;
-            if (actor == null || PelrirexHooks.HangingCamera == null) return;
-            PelrirexHooks.HangingCamera.Apply(__instance.transform, actor.data.lookDirection,
+            var character = Character.localCharacter;
+            if (character == null || PelrirexHooks.HangingCamera == null) return;
+            PelrirexHooks.HangingCamera.Apply(__instance.transform, character.data.lookDirection,
                 PelrirexHooks.StableCamera, PelrirexHooks.CameraHanging, Time.deltaTime);
         }
     }

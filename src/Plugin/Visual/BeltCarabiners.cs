@@ -329,10 +329,10 @@ namespace Velvinex.Plugin.Visual
         /// <summary>Leans a hanging carabiner away from the wearer: the less it already points outward, the further out.</summary>
         private Vector3 TiltOutward(Vector3 direction, Vector3 outward)
         {
-            float seen = Vector3.Dot(direction, outward);
+            float alongOutward = Vector3.Dot(direction, outward);
             // Directions already pointing out by 0.42 or more are kept. Straight down with a level
             // outward gives a dot of 0, so 0.42 × outward is added, about 23° of lean.
-            return seen >= OutwardTilt ? direction : (direction + outward * (OutwardTilt - seen)).normalized;
+            return alongOutward >= OutwardTilt ? direction : (direction + outward * (OutwardTilt - alongOutward)).normalized;
         }
 
         private Vector3 DirectionFrom(Vector3 pivot, Vector3 point)

@@ -119,16 +119,16 @@ namespace Velvinex.Plugin.Visual
 
         SpoolProp BuildTemplate()
         {
-            var rope = _spool.Spool;
-            Transform wheel = null, start = null, bind = null;
+            var spool = _spool.Spool;
+            Transform wheel = null, ropeStart = null, ropeBase = null;
             // Collects only the renderers copied during this build.
             _renderers.Clear();
-            var template = CopyVisual(rope.transform, _root, rope, ref wheel, ref start, ref bind);
+            var template = CopyVisual(spool.transform, _root, spool, ref wheel, ref ropeStart, ref ropeBase);
             template.name = TemplateName;
             // Kept inactive so the template itself never shows in the scene.
             template.SetActive(false);
             var prop = template.AddComponent<SpoolProp>();
-            prop.Initialize(wheel, start, bind, GripCenter(rope.transform), _renderers.ToArray());
+            prop.Initialize(wheel, ropeStart, ropeBase, GripCenter(spool.transform), _renderers.ToArray());
             return prop;
         }
 
