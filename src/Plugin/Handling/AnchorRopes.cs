@@ -78,7 +78,7 @@ namespace Velvinex.Plugin.Handling {
             float limit = Mathf.Max(_hookLength.Value, _settings.MinLength);
             float reference = _ownLength.Next(pathLength, grounded, falling, _settings.MinLength, limit);
             // Retraction never goes below 1 m, even when MinLength is smaller.
-            OwnMeters = _ownLength.Retract(_retractSpeed.Value * deltaTime, Mathf.Max(1f, _settings.MinLength));
+            OwnMeters = _ownLength.Retract(_retractSpeed.Value * deltaTime, Mathf.Max(ClosestToHook, _settings.MinLength));
             IsOwnRetracting = OwnMeters < reference;
             // With a limit of 8, a length of 7.95 already counts as at max.
             IsOwnAtMax = OwnMeters >= limit - AtMaxTolerance;

@@ -40,8 +40,7 @@ public sealed class ModVersionCheck : PhotonRoomCallbacks
     {
         // A new room reports every player again, even ones seen before.
         _reported.Clear();
-        var local = PhotonNetwork.LocalPlayer;
-        local.SetCustomProperties(new Hashtable { [VersionKey] = _version });
+        PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { [VersionKey] = _version });
         foreach (var player in PhotonNetwork.PlayerListOthers)
         {
             Check(player);

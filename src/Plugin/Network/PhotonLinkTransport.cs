@@ -69,8 +69,7 @@ public sealed class PhotonLinkTransport : ILinkTransport
         // The old payload riding along makes PUN perform the write as a
         // compare-and-delete, so a new link published into the same key
         // between the enumeration and this call always survives.
-        var key = expected.Key;
-        Send(key, value: null, new ExitGames.Client.Photon.Hashtable
+        Send(expected.Key, value: null, new ExitGames.Client.Photon.Hashtable
         {
             [expected.Key] = _codec.EncodeLink(expected),
         });

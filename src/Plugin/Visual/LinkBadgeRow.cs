@@ -77,7 +77,7 @@ public sealed class LinkBadgeRow
             _shownNumbers.Add(default);
         }
 
-        for (var i = default(int); i < _icons.Count; i++)
+        for (var i = 0; i < _icons.Count; i++)
         {
             var used = i < badges.Count;
             _icons[i].enabled = used;

@@ -18,7 +18,7 @@ public sealed class RopeDebugReport
     /// <summary>
     /// actor numbers at or below this one are named as dummies; anchors are checked before them
     /// </summary>
-    private const int HighestDummyActor = -1000000;
+    private const int HighestDummyActor = TestDummies.FirstActor;
 
     private readonly LinkRegistry _registry;
     private readonly ActorStates _actors;

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Velvinex.Plugin.Visual
 {
     /// <summary>
-    /// Copies of the vanilla rope material tinted by the link's robe colour,
+    /// Copies of the vanilla rope material tinted by the link's rope colour,
     /// kept one per colour: the vanilla material is shared, so recolouring it
     /// would repaint every rope that uses it.
     /// </summary>
