@@ -183,7 +183,7 @@ public class HandsTests
     }
 
     [Fact]
-    public void WhileTheRopeIsHeldTheLinkKeyReelsOnAnUntiedPlayerAndUntiesTheTiedOne()
+    public void WhileTheRopeIsHeldTheLinkKeyTiesAnUntiedPlayerAndReelsOnTheTiedOne()
     {
         using var host = new PluginHost();
         Player third = PhotonHost.AddRemotePlayer("Third");
@@ -195,15 +195,16 @@ public class HandsTests
 
         Keyboard.Press(HandsSteps.LinkKey);
         host.Run(0.6f);
-        Assert.True(HandsSteps.EndReel(host) > 0f);
-        Assert.DoesNotContain("Tie", TieProbe.Texts(host));
+        Assert.Equal(0f, HandsSteps.EndReel(host));
+        Assert.True(host.World.UseItemProgress.fill.fillAmount > 0.5f);
         Keyboard.Release(HandsSteps.LinkKey);
 
         host.World.Local.data.lookDirection = atTeammate;
         host.Run(0.1f);
-        Assert.Contains("Untie", TieProbe.Texts(host));
-        host.Hold(HandsSteps.LinkKey, 1.3f);
-        Assert.False(TieProbe.IsTied());
+        Assert.DoesNotContain("Untie", TieProbe.Texts(host));
+        host.Hold(HandsSteps.LinkKey, 0.6f);
+        Assert.True(HandsSteps.EndReel(host) > 0f);
+        Assert.True(TieProbe.IsTied());
     }
 
     [Theory]

@@ -38,9 +38,9 @@ namespace Velvinex.Plugin.Input
         public bool HasTarget => _target != 0;
 
         /// <summary>
-        /// While a rope is held, only untying a linked target is offered.
+        /// While a rope is held, only tying an untied target is offered; the key reels the held rope otherwise.
         /// </summary>
-        public bool HasAction => HasTarget && (!_holdingRope || TargetIsLinked);
+        public bool HasAction => HasTarget && (!_holdingRope || !TargetIsLinked);
 
         public bool TargetIsLinked { get; private set; }
 
